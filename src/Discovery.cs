@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace OneMouse.Core;
+
+public static partial class Discovery
+{
+    const string Ask = "OM2?";
+
+    public static async Task AnswerAsync(Identity me, Func<string?> bluetoothAddress, CancellationToken ct)
+    {
+        using var udp = new UdpClient(31241) { EnableBroadcast = true };
+        using var _ = ct.Register(udp.Close);
+
+        try
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                var got = await udp.ReceiveAsync(ct);              // throws when stopped
+                if (Encoding.UTF8.GetString(got.Buffer) == Ask)
+                    await udp.SendAsync(Answer(me, bluetoothAddress()), got.RemoteEndPoint, ct);
+            }
+        }
+        catch { }
+    }
+
+    public static async Task<List<FoundHost>> ProbeAsync(TimeSpan wait, CancellationToken ct)
+    {
+        var found = new Dictionary<Guid, FoundHost>();
+        using var udp = new UdpClient(0) { EnableBroadcast = true };
+        var ask = Encoding.UTF8.GetBytes(Ask);
+        foreach (var target in BroadcastAddresses())
+            try { await udp.SendAsync(ask, new IPEndPoint(target, 31241), ct); } catch { }
+
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        timeout.CancelAfter(wait);
+        try
+        {
+            while (true)
+            {
+                var got = await udp.ReceiveAsync(timeout.Token);
+                var parts = Encoding.UTF8.GetString(got.Buffer).Split('|', 4);
+                if (parts.Length == 4 && parts[0] == "OM2!" && Guid.TryParse(parts[1], out var id))
+                    found[id] = new FoundHost(id, parts[3], "Wi-Fi", got.RemoteEndPoint.Address.ToString(),
+                        parts[2].Length > 0 ? parts[2] : null);
+            }
+        }
+        catch (OperationCanceledException) { }
+
+        return found.Values.ToList();
+    }
+
+    /// <returns>every plausible place to broadcast to: 255.255.255.255, plus each attached IPv4 network's own broadcast address</returns>
+    static IEnumerable<IPAddress> BroadcastAddresses()
+    {
+        yield return IPAddress.Broadcast;
+        foreach (var net in NetworkInterface.GetAllNetworkInterfaces())
+        {
+            if (net.OperationalStatus != OperationalStatus.Up || net.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
+            foreach (var addr in net.GetIPProperties().UnicastAddresses)
+            {
+                if (addr.Address.AddressFamily != AddressFamily.InterNetwork || addr.IPv4Mask is null) continue;
+                var a = addr.Address.GetAddressBytes();
+                var m = addr.IPv4Mask.GetAddressBytes();
+                for (var i = 0; i < 4; i++) a[i] |= (byte)~m[i];
+                yield return new IPAddress(a);
+            }
+        }
+    }
+}
