@@ -122,7 +122,7 @@ public sealed class ClientService : IAsyncDisposable
                     // radio connection open would otherwise strand ours forever in "Connecting".
                     using var handshakeTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
                     handshakeTimeout.CancelAfter(TimeSpan.FromMinutes(3));
-                    ch = await SecureChannel.EstablishAsync(stream, _settings.Identity, asHost: false,
+                    ch = await SecureChannel.EstablishAsync(stream, _settings.Identity, isHost: false,
                                                             _settings, _confirm, handshakeTimeout.Token);
                 }
                 catch (HandshakeException ex)
@@ -372,7 +372,7 @@ public sealed class ClientService : IAsyncDisposable
                 _inj.Key(BitConverter.ToUInt16(m, 1), (KeyFlags)m[3]);
                 break;
 
-            case Msg.FileOffer: case Msg.FileBegin: case Msg.FileData:
+            case Msg.FileOffer: case Msg.FileData:
             case Msg.FileEnd: case Msg.FileCancel:
                 _files?.Handle(m);
                 break;

@@ -57,6 +57,10 @@ public static partial class Discovery
         return found.Values.ToList();
     }
 
+    /// <summary>The reply ProbeAsync parses: "OM2!|id|Bluetooth address or empty|name".</summary>
+    static byte[] Answer(Identity me, string? bluetoothAddress) =>
+        Encoding.UTF8.GetBytes($"OM2!|{me.DeviceId}|{bluetoothAddress}|{me.Name}");
+
     /// <returns>every plausible place to broadcast to: 255.255.255.255, plus each attached IPv4 network's own broadcast address</returns>
     static IEnumerable<IPAddress> BroadcastAddresses()
     {

@@ -252,12 +252,12 @@ public sealed class HostService : IAsyncDisposable
         session.Received += (sess, m) =>
         {
             // The first byte of every message is its type.
-            if (m[0] == (byte)Msg.ClipboardText)
+            if (m[0] == (byte)Msg.Clipboard)
             {
                 // Only assembly + signalling here. The write happens afterwards.
                 if (clip.Add(m) is { } done) _ = ReceiveClipboard(id, done);
             }
-            else if (m[0]==(byte)Msg.FileStart||m[0]==(byte)Msg.FileData||m[0]==(byte)Msg.FileEnd||m[0]==(byte)Msg.FileNack) files.Handle(m);
+            else if (m[0]==(byte)Msg.FileOffer||m[0]==(byte)Msg.FileData||m[0]==(byte)Msg.FileEnd||m[0]==(byte)Msg.FileCancel) files.Handle(m);
             else if (m[0]==(byte)Msg.Prefs)
             {
                 // The peer changed its speed or scroll: keep our settings in step.

@@ -48,7 +48,7 @@ public sealed class Session
         lock (_q)
         {
             // msg must be non-empty, because its first byte picks the queue.
-            if (msg[0] == (byte)Msg.MouseDelta) _latestMove = msg;
+            if (msg[0] == (byte)Msg.Move) _latestMove = msg;
             else
             {
                 // A pending move goes out before any other message, so a click never overtakes the

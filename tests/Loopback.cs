@@ -1,0 +1,52 @@
+using System.Net;
+using System.Net.Sockets;
+using OneMouse.Core;
+
+namespace OneMouse.Core.Tests;
+
+/// <summary>Connected loopback sockets and settings in a temporary folder.</summary>
+static class Loopback
+{
+    public static async Task<(Stream a, Stream b)> StreamPairAsync()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var client = new TcpClient();
+        var accept = listener.AcceptTcpClientAsync();
+        await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        var server = await accept;
+        listener.Stop();
+        return (client.GetStream(), server.GetStream());
+    }
+
+    public static string TempDir()
+    {
+        var d = Path.Combine(Path.GetTempPath(), "dl-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    public static SettingsStore Store(string name)
+    {
+        var s = new SettingsStore(Path.Combine(TempDir(), "settings.json"));
+        s.Update(x => x.Name = name);
+        return s;
+    }
+
+    public static Func<PairingPrompt, Task<bool>> Answer(bool ok, List<string>? codes = null) => p =>
+    {
+        lock (codes ?? new()) codes?.Add(p.Code);
+        return Task.FromResult(ok);
+    };
+
+    /// <summary>Both ends of a secure link, as a host and a client establish it.</summary>
+    public static async Task<(SecureChannel host, SecureChannel client)> ChannelsAsync(SettingsStore host, SettingsStore client,
+        Func<PairingPrompt, Task<bool>>? hostConfirm = null, Func<PairingPrompt, Task<bool>>? clientConfirm = null)
+    {
+        var (a, b) = await StreamPairAsync();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var h = SecureChannel.EstablishAsync(a, host.Identity, true, host, hostConfirm ?? Answer(true), cts.Token);
+        var c = SecureChannel.EstablishAsync(b, client.Identity, false, client, clientConfirm ?? Answer(true), cts.Token);
+        return (await h, await c);
+    }
+}
