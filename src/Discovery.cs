@@ -36,7 +36,10 @@ public static partial class Discovery
         var found = new Dictionary<Guid, FoundHost>();
         using var udp = new UdpClient(0) { EnableBroadcast = true };
         var ask = Encoding.UTF8.GetBytes(Ask);
-        foreach (var target in BroadcastAddresses())
+        // DESKLINKE_PROBE names the one address to ask instead of broadcasting, for runs kept on
+        // one machine.
+        var only = Environment.GetEnvironmentVariable("DESKLINKE_PROBE");
+        foreach (var target in string.IsNullOrEmpty(only) ? BroadcastAddresses() : new[] { IPAddress.Parse(only) })
             try { await udp.SendAsync(ask, new IPEndPoint(target, 31241), ct); } catch { }
 
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);

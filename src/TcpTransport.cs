@@ -24,6 +24,9 @@ public sealed class TcpIncoming : IIncoming
             client.NoDelay = true;
             _ = onConnection(client.GetStream(), Transport);
         }
+        // The cancelled accept can end the loop before the registration above has stopped the
+        // listener, which would then hold the port.
+        listener.Stop();
     }
 }
 
