@@ -8,7 +8,7 @@ const string HostHelp = """
       screens X,Y,W,H ... | copy TEXT | paste | share keyboard|clipboard on|off | yes | no | quit
     """;
 const string ClientHelp = """
-    Commands: hosts | connect N | forget | send PATH... | speeds POINTER SCROLL | status
+    Commands: scan | hosts | connect N | forget | send PATH... | speeds POINTER SCROLL | status
       screens X,Y,W,H ... | copy TEXT | paste | share keyboard|clipboard on|off | yes | no | quit
     """;
 
@@ -38,10 +38,12 @@ void Finished(TransferProgress p)
 }
 static T Pick<T>(string s) where T : struct, Enum =>
     Enum.GetNames<T>().Contains(s, StringComparer.OrdinalIgnoreCase) ? Enum.Parse<T>(s, true) : throw new FormatException();
-static bool OnOff(string s) => s == "on" || (s == "off" ? false : throw new FormatException());
+static bool Either(string s, string yes, string no) => s == yes || (s == no ? false : throw new FormatException());
 
 HostService? host = null;
 ClientService? client = null;
+// The hosts as last listed: discovery reorders the live list, and `connect N` means what was read.
+IReadOnlyList<FoundHost> found = Array.Empty<FoundHost>();
 var input = new StubInput(screens);
 if (settings.Current.Role == Role.Host)
 {
@@ -72,6 +74,8 @@ else
     };
     client.Transfer += Finished;
 }
+// Ctrl+C ends the process at once: put the cursor home and every key up first.
+Console.CancelKeyPress += (_, _) => { host?.StopNow(); client?.StopNow(); };
 Console.WriteLine(host != null ? HostHelp : ClientHelp);
 
 string? line;
@@ -96,10 +100,10 @@ bool HostCommand(HostService h, string[] a)
     switch (a[0])
     {
         case "mouse": input.Motion(int.Parse(a[1]), int.Parse(a[2])); break;
-        case "button": input.Button(Pick<MouseButton>(a[1]), Down(a[2])); break;
+        case "button": input.Button(Pick<MouseButton>(a[1]), Either(a[2], "down", "up")); break;
         case "wheel": input.Wheel(int.Parse(a[1]), int.Parse(a[2])); break;
         case "key":
-            input.Key(Convert.ToUInt16(a[1], 16), (Down(a[2]) ? KeyFlags.Down : 0)
+            input.Key(Convert.ToUInt16(a[1], 16), (Either(a[2], "down", "up") ? KeyFlags.Down : 0)
                 | (a.Length > 3 ? (a[3] == "ext" ? KeyFlags.Extended : throw new FormatException()) : 0));
             break;
         case "hotkey": input.Hotkey(); break;
@@ -129,12 +133,15 @@ bool ClientCommand(ClientService c, string[] a)
 {
     switch (a[0])
     {
+        case "scan":
+            c.ScanBluetoothAsync().Wait();
+            goto case "hosts";
         case "hosts":
-            var found = c.Found;
+            found = c.Found;
             if (found.Count == 0) Console.WriteLine("No computers found yet.");
             for (var i = 0; i < found.Count; i++) Console.WriteLine($"  {i + 1}. {found[i].Name} over {found[i].Transport} ({found[i].Address})");
             break;
-        case "connect": c.ConnectTo(c.Found[int.Parse(a[1]) - 1]); break;
+        case "connect": c.ConnectTo(found[int.Parse(a[1]) - 1]); break;
         case "forget": c.ForgetHost(); break;
         case "send": _ = c.SendFiles(a[1..] is { Length: > 0 } p ? p : throw new FormatException()); break;
         case "speeds": c.SetSpeeds(double.Parse(a[1]), double.Parse(a[2])); break;
@@ -159,7 +166,7 @@ bool Common(string[] a, string line)
         case "copy": clipboard.SetTextAsync(a.Length > 1 ? line.TrimStart()[4..].Trim() : throw new FormatException()); break;
         case "paste": Console.WriteLine(clipboard.GetTextAsync().Result); break;
         case "share":
-            var on = OnOff(a[2]);
+            var on = Either(a[2], "on", "off");
             if (a[1] == "keyboard") settings.Update(s => s.ShareKeyboard = on);
             else if (a[1] == "clipboard") settings.Update(s => s.ShareClipboard = on);
             else throw new FormatException();
@@ -174,7 +181,6 @@ Guid Named(string name) =>
     settings.Devices().FirstOrDefault(d => d.Name == name || d.Id.ToString().StartsWith(name, StringComparison.OrdinalIgnoreCase))?.Id
     ?? throw new FormatException();
 
-static bool Down(string s) => s == "down" || (s == "up" ? false : throw new FormatException());
 static string Os(OsKind k) => OsInfo.Label(k) is { Length: > 0 } l ? l : "-";
 static string Licence(LicenseStatus l) => l.Kind == LicenseKind.Trial ? $"Trial, {l.DaysLeft} days left" : l.Kind.ToString();
 
@@ -187,8 +193,9 @@ public static class Start
     public static HostService Host(SettingsStore settings, IInputCapture input, IDesktop screens, IClipboard clipboard,
         Func<PairingPrompt, Task<bool>> confirm)
     {
-        // Without a radio there is no Bluetooth address to announce.
-        var host = new HostService(settings, input, screens, new IIncoming[] { new TcpIncoming() }, () => null, confirm) { Clipboard = clipboard };
+        // The radio takes connections beside Wi-Fi, and discovery announces its address.
+        var radio = new StubRadio(settings.Identity);
+        var host = new HostService(settings, input, screens, new IIncoming[] { new TcpIncoming(), radio }, () => radio.Address, confirm) { Clipboard = clipboard };
         if (settings.Current.TrialStarted is null) settings.Update(s => s.TrialStarted = DateTime.UtcNow);
         host.SetLicense(LicenseStatus.FromTrial(settings.Current.TrialStarted!.Value, DateTime.UtcNow, TrialDays));
         host.Start();
@@ -198,8 +205,8 @@ public static class Start
     public static ClientService Client(SettingsStore settings, IInputInjector injector, IDesktop screens, IClipboard clipboard,
         Func<PairingPrompt, Task<bool>> confirm)
     {
-        // A null scan is a computer without Bluetooth, which ScanBluetoothAsync allows.
-        var client = new ClientService(settings, injector, screens, new IConnector[] { new TcpConnector() }, confirm, null!) { Clipboard = clipboard };
+        var radio = new StubRadio(settings.Identity);
+        var client = new ClientService(settings, injector, screens, new IConnector[] { new TcpConnector(), radio }, confirm, radio.ScanAsync) { Clipboard = clipboard };
         client.Start();
         return client;
     }

@@ -30,6 +30,25 @@ public class JobTests
     }
 
     [Fact]
+    public async Task AScanListsTheHostAndPickingItPairsAndReconnectsOverBluetooth()
+    {
+        await using var host = Desk.StartHost();
+        await using var client = Desk.StartClient();
+        await client.Client!.ScanBluetoothAsync();
+        var radio = client.Client.Found.Single(f => f.Id == host.Id && f.Transport == "Bluetooth");
+        await Desk.Until(() => client.Client.Found.Any(f => f.Transport == "Wi-Fi" && f.BluetoothAddress == radio.Address));
+        client.Client.ConnectTo(radio);
+        await client.OnlineAsync(host);
+        Assert.Equal(("Bluetooth", 1, 1), (client.Client.Transport, host.Asked, client.Asked));
+        Assert.Equal(radio.Address, client.Settings.Devices().Single().BluetoothAddress);
+        await client.DisposeAsync();
+
+        await using var again = Desk.StartClient(settingsPath: client.SettingsPath);
+        await again.OnlineAsync(host);
+        Assert.Equal(("Bluetooth", 0), (again.Client!.Transport, again.Asked));
+    }
+
+    [Fact]
     public async Task TheCursorCrossesAtTheScaledSpotDrivesTheClientAndIsPushedHome()
     {
         var (host, client) = await Desk.PairedAsync(new ScreenRect(0, 0, 2560, 1440));
