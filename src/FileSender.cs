@@ -132,7 +132,7 @@ public static class FileSender
         if (batch.Count > 0) yield return batch;
     }
 
-    static byte[] Offer(uint id, List<Entry> batch)
+    internal static byte[] Offer(uint id, List<Entry> batch)
     {
         var ms = new MemoryStream();
         // fileOffer: count (u16) and totalSize (i64) lead; then per entry size (i64) + name (u16 len + utf8).

@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Text;
 using OneMouse.Core;
 
@@ -6,28 +5,11 @@ namespace OneMouse.Core.Tests;
 
 public class FileTransferTests
 {
-    static byte[] Offer(uint id, params (string name, long size)[] files)
-    {
-        var ms = new MemoryStream();
-        var head = new byte[15];
-        head[0] = (byte)Msg.FileOffer;
-        BinaryPrimitives.WriteUInt32LittleEndian(head.AsSpan(1), id);
-        BinaryPrimitives.WriteUInt16LittleEndian(head.AsSpan(5), (ushort)files.Length);
-        BinaryPrimitives.WriteInt64LittleEndian(head.AsSpan(7), files.Sum(f => f.size));
-        ms.Write(head);
-        foreach (var (name, size) in files)
-        {
-            var n = Encoding.UTF8.GetBytes(name);
-            var e = new byte[10];
-            BinaryPrimitives.WriteInt64LittleEndian(e, size);
-            BinaryPrimitives.WriteUInt16LittleEndian(e.AsSpan(8), (ushort)n.Length);
-            ms.Write(e); ms.Write(n);
-        }
-        return ms.ToArray();
-    }
+    static byte[] Offer(uint id, params (string name, long size)[] files) =>
+        FileSender.Offer(id, files.Select(f => new FileSender.Entry("", f.name, f.size)).ToList());
 
     static byte[] Frame(Msg m, uint id, string data = "") =>
-        new[] { (byte)m }.Concat(BitConverter.GetBytes(id)).Concat(Encoding.UTF8.GetBytes(data)).ToArray();
+        FileSender.IdOnly(m, id).Concat(Encoding.UTF8.GetBytes(data)).ToArray();
 
     static (FileReceiver rx, List<TransferProgress> done, string folder) Receiver()
     {

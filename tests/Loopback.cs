@@ -39,14 +39,20 @@ static class Loopback
         return Task.FromResult(ok);
     };
 
-    /// <summary>Both ends of a secure link, as a host and a client establish it.</summary>
+    /// <summary>Both ends of a secure link being established, as a host and a client do it.</summary>
+    public static async Task<(Task<SecureChannel> host, Task<SecureChannel> client)> EstablishAsync(SettingsStore host, SettingsStore client,
+        Func<PairingPrompt, Task<bool>>? hostConfirm = null, Func<PairingPrompt, Task<bool>>? clientConfirm = null, bool bothHosts = false)
+    {
+        var (a, b) = await StreamPairAsync();
+        var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        return (SecureChannel.EstablishAsync(a, host.Identity, true, host, hostConfirm ?? Answer(true), cts.Token),
+            SecureChannel.EstablishAsync(b, client.Identity, bothHosts, client, clientConfirm ?? Answer(true), cts.Token));
+    }
+
     public static async Task<(SecureChannel host, SecureChannel client)> ChannelsAsync(SettingsStore host, SettingsStore client,
         Func<PairingPrompt, Task<bool>>? hostConfirm = null, Func<PairingPrompt, Task<bool>>? clientConfirm = null)
     {
-        var (a, b) = await StreamPairAsync();
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        var h = SecureChannel.EstablishAsync(a, host.Identity, true, host, hostConfirm ?? Answer(true), cts.Token);
-        var c = SecureChannel.EstablishAsync(b, client.Identity, false, client, clientConfirm ?? Answer(true), cts.Token);
+        var (h, c) = await EstablishAsync(host, client, hostConfirm, clientConfirm);
         return (await h, await c);
     }
 }

@@ -38,9 +38,7 @@ public class SecureChannelTests
     {
         var host = Loopback.Store("Host");
         var client = Loopback.Store("Client");
-        var (a, b) = await Loopback.StreamPairAsync();
-        var h = SecureChannel.EstablishAsync(a, host.Identity, true, host, Loopback.Answer(true), default);
-        var c = SecureChannel.EstablishAsync(b, client.Identity, false, client, Loopback.Answer(false), default);
+        var (h, c) = await Loopback.EstablishAsync(host, client, clientConfirm: Loopback.Answer(false));
 
         Assert.Equal("Client declined the pairing.", (await Assert.ThrowsAsync<HandshakeException>(() => h)).Message);
         Assert.Equal("Pairing cancelled.", (await Assert.ThrowsAsync<HandshakeException>(() => c)).Message);
@@ -53,9 +51,7 @@ public class SecureChannelTests
     {
         var one = Loopback.Store("One");
         var two = Loopback.Store("Two");
-        var (a, b) = await Loopback.StreamPairAsync();
-        var x = SecureChannel.EstablishAsync(a, one.Identity, true, one, Loopback.Answer(true), default);
-        var y = SecureChannel.EstablishAsync(b, two.Identity, true, two, Loopback.Answer(true), default);
+        var (x, y) = await Loopback.EstablishAsync(one, two, bothHosts: true);
         var e = await Assert.ThrowsAsync<HandshakeException>(() => x);
         Assert.Contains("Both computers", e.Message);
         await Assert.ThrowsAsync<HandshakeException>(() => y);
@@ -70,9 +66,7 @@ public class SecureChannelTests
         // The client paired afresh elsewhere and holds another key for this host.
         client.SaveKey(host.Identity.DeviceId, "Host", new byte[32]);
 
-        var (a, b) = await Loopback.StreamPairAsync();
-        var h = SecureChannel.EstablishAsync(a, host.Identity, true, host, Loopback.Answer(true), default);
-        var c = SecureChannel.EstablishAsync(b, client.Identity, false, client, Loopback.Answer(true), default);
+        var (h, c) = await Loopback.EstablishAsync(host, client);
         Assert.Contains("out of date", (await Assert.ThrowsAsync<HandshakeException>(() => h)).Message);
         await Assert.ThrowsAsync<HandshakeException>(() => c);
         Assert.Null(host.GetKey(client.Identity.DeviceId));
