@@ -21,9 +21,21 @@ public class JobTests
         Assert.Equal((OsInfo.Current, OsInfo.Current, "Wi-Fi"), (h.OsOf(client.Id), client.Client!.HostOs, client.Client.Transport));
         await client.DisposeAsync();
 
-        await using var again = Desk.StartClient(settingsPath: client.SettingsPath);
-        await again.OnlineAsync(host);
-        Assert.Equal((1, 0), (host.Asked, again.Asked));
+        await using (var again = Desk.StartClient(settingsPath: client.SettingsPath))
+        {
+            await again.OnlineAsync(host);
+            Assert.Equal((1, 0), (host.Asked, again.Asked));
+        }
+        // With the saved radio out of reach, the client falls back to its last IP, then to discovery by id.
+        foreach (var lastIp in new[] { "127.0.0.1", null })
+        {
+            new SettingsStore(client.SettingsPath).Update(s => { s.Devices[0].BluetoothAddress = "00:00:00:00:00:00"; s.Devices[0].LastIp = lastIp; });
+            await using var again = Desk.StartClient(settingsPath: client.SettingsPath);
+            await again.OnlineAsync(host);
+            Assert.Equal(("Wi-Fi", 0), (again.Client!.Transport, again.Asked));
+            // Only a discovery match brings the radio's address back with it.
+            Assert.Equal(lastIp == null, again.Settings.Devices()[0].BluetoothAddress != "00:00:00:00:00:00");
+        }
         await host.DisposeAsync();
         await using var restarted = Desk.StartHost(settingsPath: host.SettingsPath);
         Assert.Equal(trial, restarted.Settings.Current.TrialStarted);
