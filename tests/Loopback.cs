@@ -35,7 +35,7 @@ static class Loopback
 
     public static Func<PairingPrompt, Task<bool>> Answer(bool ok, List<string>? codes = null) => p =>
     {
-        lock (codes ?? new()) codes?.Add(p.Code);
+        if (codes != null) lock (codes) codes.Add(p.Code);
         return Task.FromResult(ok);
     };
 
