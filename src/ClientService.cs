@@ -134,6 +134,7 @@ public sealed class ClientService : IAsyncDisposable
                     await WaitAsync(TimeSpan.FromSeconds(3), ct);
                     continue;
                 }
+                catch { stream.Dispose(); throw; }
                 // The count is reset only once a secure channel exists.
                 failures = 0;
 
@@ -158,7 +159,8 @@ public sealed class ClientService : IAsyncDisposable
 
                 await session.RunAsync(ct);
             }
-            catch (OperationCanceledException) { break; }
+            // Only shutdown ends the loop; a handshake that timed out goes round again.
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
             catch (Exception ex) { Detail = ex.Message; }
             finally
             {

@@ -23,12 +23,19 @@ public static partial class Discovery
         {
             while (!ct.IsCancellationRequested)
             {
-                var got = await udp.ReceiveAsync(ct);              // throws when stopped
-                if (Encoding.UTF8.GetString(got.Buffer) == Ask)
-                    await udp.SendAsync(Answer(me, bluetoothAddress()), got.RemoteEndPoint, ct);
+                try
+                {
+                    var got = await udp.ReceiveAsync(ct);              // throws when stopped
+                    if (Encoding.UTF8.GetString(got.Buffer) == Ask)
+                        await udp.SendAsync(Answer(me, bluetoothAddress()), got.RemoteEndPoint, ct);
+                }
+                // A failed reply, or a reset reported for an asker that has gone, costs that one
+                // answer; the next asker is still answered.
+                catch (SocketException) when (!ct.IsCancellationRequested) { }
             }
         }
-        catch { }
+        // Anything else while running reaches the host's guard, which tells the user.
+        catch when (ct.IsCancellationRequested) { }
     }
 
     public static async Task<List<FoundHost>> ProbeAsync(TimeSpan wait, CancellationToken ct)

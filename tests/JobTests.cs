@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using OneMouse.Core;
 
 namespace OneMouse.Core.Tests;
@@ -39,6 +41,22 @@ public class JobTests
         await host.DisposeAsync();
         await using var restarted = Desk.StartHost(settingsPath: host.SettingsPath);
         Assert.Equal(trial, restarted.Settings.Current.TrialStarted);
+    }
+
+    [Fact]
+    public async Task AClientWhoseHandshakeTimesOutGoesOnLookingForItsHost()
+    {
+        var (host, client) = await Desk.PairedAsync();
+        await client.DisposeAsync();
+        await host.DisposeAsync();
+        // A host that takes the connection and never answers holds the handshake for its three minutes.
+        var silent = new TcpListener(IPAddress.Loopback, 31240);
+        silent.Start();
+        await using var again = Desk.StartClient(settingsPath: client.SettingsPath);
+        using var held = await silent.AcceptTcpClientAsync();
+        silent.Stop();
+        await using var restarted = Desk.StartHost(settingsPath: host.SettingsPath);
+        await Desk.Until(() => again.Client!.State == ClientState.Connected, 200_000);
     }
 
     [Fact]
