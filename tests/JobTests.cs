@@ -53,7 +53,7 @@ public class JobTests
         var silent = new TcpListener(IPAddress.Loopback, 31240);
         silent.Start();
         await using var again = Desk.StartClient(settingsPath: client.SettingsPath);
-        using var held = await silent.AcceptTcpClientAsync();
+        using var held = await silent.AcceptTcpClientAsync(new CancellationTokenSource(15000).Token);
         silent.Stop();
         await using var restarted = Desk.StartHost(settingsPath: host.SettingsPath);
         await Desk.Until(() => again.Client!.State == ClientState.Connected, 200_000);
