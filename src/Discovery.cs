@@ -16,7 +16,7 @@ public static partial class Discovery
 
     public static async Task AnswerAsync(Identity me, Func<string?> bluetoothAddress, CancellationToken ct)
     {
-        using var udp = new UdpClient(31241) { EnableBroadcast = true };
+        using var udp = new UdpClient(Ports.Discovery) { EnableBroadcast = true };
         using var _ = ct.Register(udp.Close);
 
         try
@@ -47,7 +47,7 @@ public static partial class Discovery
         // one machine.
         var only = Environment.GetEnvironmentVariable("DESKLINKE_PROBE");
         foreach (var target in string.IsNullOrEmpty(only) ? BroadcastAddresses() : new[] { IPAddress.Parse(only) })
-            try { await udp.SendAsync(ask, new IPEndPoint(target, 31241), ct); } catch { }
+            try { await udp.SendAsync(ask, new IPEndPoint(target, Ports.Discovery), ct); } catch { }
 
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(wait);

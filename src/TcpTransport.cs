@@ -13,7 +13,7 @@ public sealed class TcpIncoming : IIncoming
 
     public async Task RunAsync(Func<Stream, string, Task> onConnection, CancellationToken ct)
     {
-        var listener = new TcpListener(IPAddress.Any, 31240);
+        var listener = new TcpListener(IPAddress.Any, Ports.Tcp);
         listener.Start();
         using var registration = ct.Register(listener.Stop);
         while (!ct.IsCancellationRequested)
@@ -39,7 +39,7 @@ public sealed class TcpConnector : IConnector
         var client = new TcpClient { NoDelay = true };
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(3000);
-        await client.ConnectAsync(address, 31240, timeout.Token);
+        await client.ConnectAsync(address, Ports.Tcp, timeout.Token);
         return client.GetStream();
     }
 }
