@@ -72,8 +72,8 @@ public sealed class ClientService : IAsyncDisposable
     {
         // Pointer speed is kept within 0.25–3.0 and scroll within 0.25–4.0 before it is stored or
         // sent.
-        pointer = Math.Clamp(pointer, 0.25, 3.0);
-        scroll = Math.Clamp(scroll, 0.25, 4.0);
+        pointer = Math.Clamp(pointer, Router.MinSpeed, Router.MaxSpeed);
+        scroll = Math.Clamp(scroll, Router.MinScroll, Router.MaxScroll);
         Speeds = (pointer, scroll);
         _session?.Post(Packets.Prefs(pointer, scroll));
     }
@@ -391,7 +391,7 @@ public sealed class ClientService : IAsyncDisposable
             // Leave.
             if (string.IsNullOrEmpty(text) || text == _clipSynced) return;
             // Text over 8 MiB of UTF-8 is skipped without notice.
-            if (System.Text.Encoding.UTF8.GetByteCount(text) > 8 * 1024 * 1024) return;
+            if (System.Text.Encoding.UTF8.GetByteCount(text) > Packets.ClipboardMax) return;
             _clipSynced = text;
             foreach (var p in Packets.ClipboardText(text)) s.Post(p);
         }

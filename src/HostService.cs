@@ -51,7 +51,7 @@ public sealed class HostService : IAsyncDisposable
             _router.SetSpeed(d.Id, d.Speed);
             // Scroll factors are always kept within 0.25 to 4, both from settings and from the
             // peer.
-            _scroll[d.Id] = Math.Clamp(d.ScrollSpeed, 0.25, 4);
+            _scroll[d.Id] = Math.Clamp(d.ScrollSpeed, Router.MinScroll, Router.MaxScroll);
         }
     }
 
@@ -62,7 +62,7 @@ public sealed class HostService : IAsyncDisposable
 
     public void SetScroll(Guid id, double scroll)
     {
-        var v = Math.Clamp(scroll, 0.25, 4);
+        var v = Math.Clamp(scroll, Router.MinScroll, Router.MaxScroll);
         lock (_scroll) _scroll[id] = v;
         _settings.Update(s =>
         {
@@ -266,7 +266,7 @@ public sealed class HostService : IAsyncDisposable
                     _router.SetSpeed(id, v);
                     // The router's stored speed and the clamped scroll are what get saved. Nothing
                     // is posted back to the peer here.
-                    lock (_scroll) _scroll[id] = Math.Clamp(sv, 0.25, 4);
+                    lock (_scroll) _scroll[id] = Math.Clamp(sv, Router.MinScroll, Router.MaxScroll);
                     var sp = _router.SpeedOf(id);
                     var scr = ScrollOf(id);
                     _settings.Update(st => { if (st.Devices.FirstOrDefault(d => d.Id == id) is { } d) { d.Speed = sp; d.ScrollSpeed = scr; } });
@@ -355,7 +355,7 @@ public sealed class HostService : IAsyncDisposable
         {
             var text = await Clipboard.GetTextAsync();
             // Empty text and text over 8 MiB of UTF-8 are not sent.
-            if (string.IsNullOrEmpty(text) || Encoding.UTF8.GetByteCount(text) > 8 * 1024 * 1024) return;
+            if (string.IsNullOrEmpty(text) || Encoding.UTF8.GetByteCount(text) > Packets.ClipboardMax) return;
             lock (_clipSent)
             {
                 // Text identical to what was last sent to, or received from, this peer is skipped.
