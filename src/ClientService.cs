@@ -263,8 +263,8 @@ public sealed class ClientService : IAsyncDisposable
             if (lan is not null) return (lan, "Wi-Fi", null);
         }
 
-        var onLan2 = await Discovery.ProbeAsync(TimeSpan.FromSeconds(1.5), ct);
-        var match = onLan2.FirstOrDefault(f => f.Id == host.Id);
+        var probed = await Discovery.ProbeAsync(TimeSpan.FromSeconds(1.5), ct);
+        var match = probed.FirstOrDefault(f => f.Id == host.Id);
         if (match is not null)
         {
             var s = await TryConnect("Wi-Fi", match.Address, ct);
@@ -291,14 +291,14 @@ public sealed class ClientService : IAsyncDisposable
             // Runs even when the peer is not in the saved list. Every other device is still
             // dropped, and nothing is updated.
             s.Devices.RemoveAll(d => d.Id != host.DeviceId); // single trusted host by design
-            var host2 = s.Devices.FirstOrDefault(d => d.Id == host.DeviceId);
-            if (host2 is null) return;
-            host2.Name = host.Name;
+            var saved = s.Devices.FirstOrDefault(d => d.Id == host.DeviceId);
+            if (saved is null) return;
+            saved.Name = host.Name;
             // via is set only for a user pick or a LAN probe match. A connection to a saved
             // address updates just the name.
-            if (via?.BluetoothAddress is not null) host2.BluetoothAddress = via.BluetoothAddress;
-            if (transport == "Bluetooth" && via is not null) host2.BluetoothAddress = via.Address;
-            if (transport == "Wi-Fi" && via is not null) host2.LastIp = via.Address;
+            if (via?.BluetoothAddress is not null) saved.BluetoothAddress = via.BluetoothAddress;
+            if (transport == "Bluetooth" && via is not null) saved.BluetoothAddress = via.Address;
+            if (transport == "Wi-Fi" && via is not null) saved.LastIp = via.Address;
         });
     }
 

@@ -85,9 +85,9 @@ public sealed class HostService : IAsyncDisposable
     {
         var s = ActiveSession();
         if (s == null) return;
-        var opposite = ScrollOf(s.Peer.DeviceId);
-        double x = dx * opposite + _wheelRestX;
-        double y = dy * opposite + _wheelRestY;
+        var factor = ScrollOf(s.Peer.DeviceId);
+        double x = dx * factor + _wheelRestX;
+        double y = dy * factor + _wheelRestY;
         int whX = (int)Math.Truncate(x), whY = (int)Math.Truncate(y);
         _wheelRestX = x - whX; _wheelRestY = y - whY;
         if (whX != 0 || whY != 0) s.Post(Packets.Wheel(whX, whY));

@@ -106,12 +106,12 @@ public sealed class SecureChannel : IAsyncDisposable
         var keys = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 64, transcript, Encoding.ASCII.GetBytes("OM2 session"));
         // The first 32 bytes are the controlled side's send key and the last 32 are the host's.
         // Swapping the slices breaks the link with any peer that doesn't.
-        var K_host = keys[32..];
-        var K_ctrl = keys[..32];
+        var hostKey = keys[32..];
+        var ctrlKey = keys[..32];
 
         var ch = isHost
-            ? new SecureChannel(s, K_host, K_ctrl, 2, 1, peer, !known)
-            : new SecureChannel(s, K_ctrl, K_host, 1, 2, peer, !known);
+            ? new SecureChannel(s, hostKey, ctrlKey, 2, 1, peer, !known)
+            : new SecureChannel(s, ctrlKey, hostKey, 1, 2, peer, !known);
 
         // Whoever can read this proves they derived the same keys.
         await ch.SendAsync(Concat(new[] { (byte)Msg.SecureHello }, transcript), ct);
@@ -159,8 +159,8 @@ public sealed class SecureChannel : IAsyncDisposable
             // handshake.
             await Task.WhenAll(mine, theirs);
 
-            var m2 = theirs.Result;
-            var his = m2.Length == 2 && m2[0] == (byte)Msg.PairConfirm && m2[1] == 1;
+            var reply = theirs.Result;
+            var his = reply.Length == 2 && reply[0] == (byte)Msg.PairConfirm && reply[1] == 1;
             if (!mine.Result || !his)
                 throw new HandshakeException(mine.Result ? $"{peer.Name} declined the pairing." : "Pairing cancelled.");
 
