@@ -1,8 +1,9 @@
-namespace OneMouse.Core
+using System.Text.Json.Serialization;
+
+namespace OneMouse.Core;
+
+[JsonSourceGenerationOptions(UseStringEnumConverter = true, WriteIndented = true)]
+[JsonSerializable(typeof(AppSettings))]
+internal partial class SettingsJson : JsonSerializerContext
 {
-    [global::System.Text.Json.Serialization.JsonSourceGenerationOptionsAttribute(UseStringEnumConverter = true, WriteIndented = true)]
-    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::OneMouse.Core.AppSettings))]
-    internal partial class SettingsJson : global::System.Text.Json.Serialization.JsonSerializerContext
-    {
-    }
 }
