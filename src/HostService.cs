@@ -21,7 +21,7 @@ public sealed class HostService : IAsyncDisposable
     public IClipboard? Clipboard { get; set; }
 
     /// <summary>Where files received from other computers are saved.</summary>
-    public string ReceiveFolder { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "DeskLinke");
+    public string ReceiveFolder { get; set; } = Path.Combine(Path.GetTempPath(), "DeskLinke");
     private readonly Dictionary<Guid, double> _scroll = new();
     /// <summary>
     /// Once sharing is no longer allowed, the cursor is pulled back home right away.

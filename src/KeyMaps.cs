@@ -174,7 +174,7 @@ namespace OneMouse.Core
         {
             // Without E0 the scan is returned unchanged as the evdev code, e.g. 0x1E (A) gives 30
             // and 0x58 (F12) gives 88. Zero and anything above 0x58 return null.
-            if (!extended) return (scan >= 0x01 && scan <= 0x58) ? scan : (ushort?)null;
+            if (!extended) return (scan >= 0x01 && scan <= 0x58) ? scan : null;
             // Unlike PcToMac, there is no fallback to the plain scan here: any E0 scan not listed
             // returns null, even when its plain scan is in range. The list also covers E0 scans
             // that MacToPc never emits, such as 0x37 and 0x5D.

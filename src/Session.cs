@@ -106,8 +106,7 @@ public sealed class Session
             // Any record counts as proof of life, not only pongs.
             _lastRx = DateTime.UtcNow;
             if (msg.Length == 0) continue;
-            var t = (Msg)msg[0];
-            switch (t)
+            switch ((Msg)msg[0])
             {
                 case Msg.Ping:
                     Post(Packets.Seq(Msg.Pong, Packets.ReadSeq(msg)));
